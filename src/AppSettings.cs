@@ -25,6 +25,22 @@ sealed class AppSettings
 
 	static string SettingsPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AudioScreen", "settings.json");
 
+	/// <summary>
+	/// Reads what Save wrote. Without a file the defaults apply silently; a file that cannot be
+	/// read or parsed also gives the defaults, with a warning for the user.
+	/// </summary>
+	public static AppSettings Load(out string? warning)
+	{
+		warning = null;
+		if (!File.Exists(SettingsPath)) return new();
+		try { return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath)) ?? new(); }
+		catch (Exception error)
+		{
+			warning = "Не удалось прочитать сохранённые настройки, действуют настройки по умолчанию: " + error.Message;
+			return new();
+		}
+	}
+
 	public void Save()
 	{
 		// Creates the settings folder on first save, since the write below fails if it does not
