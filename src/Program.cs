@@ -37,6 +37,7 @@ internal static class Program
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown, Resources = new ResourceDictionary { Source = new Uri("/AudioScreen;component/MaterialTheme.xaml", UriKind.Relative) } };
         var window = new MainWindow(icon);
         app.SessionEnding += (_, _) => window.PrepareForSessionEnd();
+        window.Closed += (_, _) => app.Shutdown();
         app.Run(window);
     }
 
