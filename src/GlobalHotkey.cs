@@ -39,9 +39,9 @@ internal sealed class GlobalHotkey(nint window, int id) : IDisposable
         IsRegistered = false;
     }
 
-    [DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll")]
     private static extern bool RegisterHotKey(nint window, int id, uint modifiers, uint virtualKey);
 
-    [DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll")]
     private static extern bool UnregisterHotKey(nint window, int id);
 }
