@@ -57,9 +57,9 @@ sealed class AudioRecorder
 			"WAV" => ".wav",
 			_ => ".mp3"
 		};
-		// The "Запись yyyy-MM-dd HH-mm-ss-" prefix is 26 characters, so [..33] keeps the first 7
+		// The "Запись yyyy-MM-dd HH-mm-ss-" prefix is 27 characters, so [..34] keeps the first 7
 		// hex digits of the GUID to keep names unique within one second.
-		outputPath = Path.Combine(folder, $"Запись {DateTime.Now:yyyy-MM-dd HH-mm-ss}-{Guid.NewGuid():N}"[..33] + extension);
+		outputPath = Path.Combine(folder, $"Запись {DateTime.Now:yyyy-MM-dd HH-mm-ss}-{Guid.NewGuid():N}"[..34] + extension);
 		// Encoding writes to this path and renames it to outputPath only on success, so partial
 		// files stay recognisable.
 		pendingPath = Path.Combine(folder, Path.GetFileNameWithoutExtension(outputPath) + ".незавершено" + extension);
