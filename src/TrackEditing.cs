@@ -79,6 +79,7 @@ internal sealed class TrackEdits : IDisposable
     /// <summary>Вырезает выделение: оно уходит в буфер, остальное сдвигается.</summary>
     public void Cut(long start, long end)
     {
+        if (end - start == FrameCount) throw new InvalidOperationException("Нельзя вырезать весь трек. Выделите часть.");
         Copy(start, end);
         Replace([.. Range(0, start), .. Range(end, FrameCount)]);
     }
