@@ -317,8 +317,8 @@ internal partial class EditorWindow : Window
     {
         if (edits is null) return;
         syncingSelection = true;
-        // Decimal keeps the shown three-decimal value exact, so parsing it back yields the same
-        // frames.
+        // The fields show milliseconds, rounded; NumericSelection keeps the exact frame of a field
+        // whose text is unchanged.
         decimal rate = edits.Source.WaveFormat.SampleRate;
         start.Text = ((decimal)wave.SelectionStart / rate).ToString("0.000");
         end.Text = ((decimal)wave.SelectionEnd / rate).ToString("0.000");
@@ -338,11 +338,17 @@ internal partial class EditorWindow : Window
             return;
         }
 
-        StopPlayback();
         int rate = edits.Source.WaveFormat.SampleRate;
+        // A field that still holds the text SyncSelection wrote keeps its exact frame; when neither
+        // field changed, the selection and playback stay as they are.
+        bool keepFirst = start.Text == ((decimal)wave.SelectionStart / rate).ToString("0.000");
+        bool keepLast = end.Text == ((decimal)wave.SelectionEnd / rate).ToString("0.000");
+        if (keepFirst && keepLast) return;
+        StopPlayback();
         // Seconds are converted to frames by rounding. For example, 1.5 s at 44,100 Hz gives frame
         // 66,150.
-        wave.SelectRange((long)decimal.Round(first * rate), (long)decimal.Round(last * rate), false);
+        wave.SelectRange(keepFirst ? wave.SelectionStart : (long)decimal.Round(first * rate),
+            keepLast ? wave.SelectionEnd : (long)decimal.Round(last * rate), false);
         wave.RevealSelection();
         cursor = wave.SelectionStart;
         SyncSelection();
