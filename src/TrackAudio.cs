@@ -30,8 +30,7 @@ internal sealed class TrackAudio : IDisposable
     public static TrackAudio Open(string path, CancellationToken token, IProgress<int>? progress = null)
     {
         path = Path.GetFullPath(path);
-        var source = path;
-        using var reader = new MediaFoundationReader(source, new MediaFoundationReader.MediaFoundationReaderSettings { RequestFloatOutput = true });
+        using var reader = new MediaFoundationReader(path, new MediaFoundationReader.MediaFoundationReaderSettings { RequestFloatOutput = true });
         // The frame estimate is the byte length divided by BlockAlign; it only drives peak sizing
         // and progress.
         return Prepare(path, reader, reader.Length / reader.WaveFormat.BlockAlign, token, progress);
@@ -39,8 +38,7 @@ internal sealed class TrackAudio : IDisposable
 
     public static TrackAudio Import(string path, WaveFormat target, CancellationToken token, IProgress<int>? progress = null)
     {
-        var source = path;
-        using var reader = new MediaFoundationReader(source, new MediaFoundationReader.MediaFoundationReaderSettings { RequestFloatOutput = true });
+        using var reader = new MediaFoundationReader(path, new MediaFoundationReader.MediaFoundationReaderSettings { RequestFloatOutput = true });
         ISampleProvider provider = reader.ToSampleProvider();
         if (provider.WaveFormat.Channels is not (1 or 2))
             throw new NotSupportedException("Поддерживаются моно и стерео.");
@@ -74,7 +72,7 @@ internal sealed class TrackAudio : IDisposable
             var peaks = new List<AudioPeak>(6000);
             // Frames per peak is rounded up so the estimate fills at most 6000 buckets; for
             // 1,000,000 frames that is 167.
-            long capturedPerPeak = Math.Max(1, (estimatedFrames + 5999) / 6000);
+            long framesPerPeak = Math.Max(1, (estimatedFrames + 5999) / 6000);
             long inBucket = 0, frames = 0;
             float min = 0, max = 0;
             // 80 KiB is a multiple of 8, so a read that keeps whole blocks never splits a mono or
@@ -104,7 +102,7 @@ internal sealed class TrackAudio : IDisposable
                     }
                     frames++;
                     // min and max start each bucket at 0, so every peak spans the zero line.
-                    if (++inBucket == capturedPerPeak)
+                    if (++inBucket == framesPerPeak)
                     {
                         peaks.Add(new AudioPeak(min, max));
                         min = max = 0;
@@ -118,7 +116,7 @@ internal sealed class TrackAudio : IDisposable
                                 peaks[i] = new AudioPeak(Math.Min(peaks[i * 2].Minimum, peaks[i * 2 + 1].Minimum),
                                     Math.Max(peaks[i * 2].Maximum, peaks[i * 2 + 1].Maximum));
                             peaks.RemoveRange(3000, 3000);
-                            capturedPerPeak *= 2;
+                            framesPerPeak *= 2;
                         }
                     }
                 }
@@ -138,7 +136,7 @@ internal sealed class TrackAudio : IDisposable
                 peaks.Add(new AudioPeak(min, max));
             stream.Flush();
             progress?.Report(100);
-            return new TrackAudio(path, stream, format, frames, capturedPerPeak, [.. peaks]);
+            return new TrackAudio(path, stream, format, frames, framesPerPeak, [.. peaks]);
         }
         catch
         {
