@@ -278,8 +278,8 @@ internal static class TrackExport
         if (stream.Length == 0) throw new InvalidOperationException("Трек пуст.");
         // Export is 24-bit, three bytes for every four input bytes, so the estimate is checked
         // against WAV's 32-bit size field with 4096 bytes left for the header.
-        if (format == "WAV" && stream.Length / 4 * 3 > uint.MaxValue - 4096)
-            throw new IOException("Достигнут предел WAV около 4 ГБ. Для более длинного файла выберите FLAC или MP3.");
+        if (format == "WAV" && stream.Length / 4 * 3 > AudioFileEncoder.MaxWavDataBytes)
+            throw new IOException(AudioFileEncoder.WavLimitMessage);
         // The output is written to a hidden temporary file in the same folder and only moved into
         // place when finished, so a failed or cancelled export leaves any existing file untouched.
         string temporary = Path.Combine(Path.GetDirectoryName(output)!, $".AudioScreen-{Guid.NewGuid():N}{extension}");
