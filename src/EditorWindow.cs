@@ -114,7 +114,7 @@ internal partial class EditorWindow : Window
         };
         if (button is null) return;
         // Raising Click reuses the button handlers. A disabled button still swallows the shortcut.
-        if (button.IsEnabled) button.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+        if (button.IsEnabled) button.RaiseEvent(new RoutedEventArgs(WpfPrimitives.ButtonBase.ClickEvent));
         e.Handled = true;
     }
 
@@ -308,7 +308,7 @@ internal partial class EditorWindow : Window
         var hidden = (edits?.FrameCount ?? 0) - wave.ViewFrames;
         syncingTimeline = true;
         // Полоса времени показывает, в какой части дорожки находится увеличенный участок.
-        timeline.Value = hidden <= 0 ? 0 : Math.Clamp((double)wave.ViewStart * timeline.Maximum / hidden, 0, timeline.Maximum);
+        timeline.Value = hidden <= 0 ? 0 : Math.Clamp(wave.ViewStart * timeline.Maximum / hidden, 0, timeline.Maximum);
         syncingTimeline = false;
         zoomInfo.Text = ready ? "Видно: " + WaveformView.EditorTime((double)wave.ViewFrames / edits!.Source.WaveFormat.SampleRate) : "";
     }
@@ -320,8 +320,8 @@ internal partial class EditorWindow : Window
         // The fields show milliseconds, rounded; NumericSelection keeps the exact frame of a field
         // whose text is unchanged.
         decimal rate = edits.Source.WaveFormat.SampleRate;
-        start.Text = ((decimal)wave.SelectionStart / rate).ToString("0.000");
-        end.Text = ((decimal)wave.SelectionEnd / rate).ToString("0.000");
+        start.Text = (wave.SelectionStart / rate).ToString("0.000");
+        end.Text = (wave.SelectionEnd / rate).ToString("0.000");
         syncingSelection = false;
         selectionInfo.Text = "Выделено: " + WaveformView.EditorTime((wave.SelectionEnd - wave.SelectionStart) / (double)rate);
         UpdateControls();

@@ -332,14 +332,14 @@ internal sealed class WaveformView : FrameworkElement, IDisposable
 			int width = Math.Max(1, (int)plot.Width);
 			for (int i = 0; i < width; i++)
 			{
-				// Each pixel covers frames a to b2 and always at least one frame. It is capped at
+				// Each pixel covers frames a to b and always at least one frame. It is capped at
 				// the view end, so a zoomed-in view repeats frames rather than reading past the
 				// view.
-				long a = ViewStart + (long)(i / pixels), b2 = Math.Min(ViewStart + ViewFrames,
+				long a = ViewStart + (long)(i / pixels), b = Math.Min(ViewStart + ViewFrames,
 					Math.Max(a + 1, ViewStart + (long)((i + 1) / pixels)));
 				// Detail is used only when its length matches the current pixel width. A resize
 				// makes it stale until RefreshDetail finishes.
-				var peak = detail?.Length == width ? detail[i] : Peak(a, b2);
+				var peak = detail?.Length == width ? detail[i] : Peak(a, b);
 				ctx.BeginFigure(new Point(plot.Left + i, center - Math.Clamp(peak.Maximum, -1f, 1f) * scale), false, false);
 				ctx.LineTo(new Point(plot.Left + i, center - Math.Clamp(peak.Minimum, -1f, 1f) * scale), true, false);
 			}
@@ -401,7 +401,7 @@ internal sealed class WaveformView : FrameworkElement, IDisposable
 		// overwritten.
 		if (frames < width)
 			for (int i = width - 1; i >= 0; i--)
-				peaks[i] = peaks[(int)((long)i * frames / width * width / frames)];
+				peaks[i] = peaks[(int)(i * frames / width * width / frames)];
 		return peaks;
 	}
 
